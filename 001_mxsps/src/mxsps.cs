@@ -30,7 +30,7 @@ namespace mxsps
         public static extern System.IntPtr mxsp_open();
 
         // list interface available in this MXSP port
-        [DllImport("mxsp.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        [DllImport("mxsp.dll", EntryPoint = "mxsp_list_interface", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern Int32 msxp_list_interface();
 
         //close MXSP port 
