@@ -38,7 +38,7 @@ namespace mxOsdServiceNew
             {
                 // Produces <current dir>\2024\05\2024-05-07.txt style paths; because LogPath is
                 // stored, a long-running process keeps writing to the first day's file.
-                LogPath = string.Format(@"{0}\{0:yyyy}\{0:MM}\{0:yyyy-MM-dd}.txt", Directory.GetCurrentDirectory(), DateTime.Now);
+                LogPath = string.Format(@"{0}\{1:yyyy}\{1:MM}\{1:yyyy-MM-dd}.txt", Directory.GetCurrentDirectory(), DateTime.Now);
             }
             // make sure the file exists first.
             FileInfo f = new FileInfo(LogPath);
@@ -56,7 +56,7 @@ namespace mxOsdServiceNew
         public void SetLogPath(string logPath)
         {
             Console.Write("Logger : SetLogPath");
-                this.logPath = logPath;
+                LogPath = logPath;
         }
 
         public void SetLogSize(int logSize)
