@@ -37,7 +37,8 @@ def main():
     if os.path.lexists(args.port):
         os.remove(args.port)
     os.symlink(os.ttyname(slave), args.port)
-    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
+    for ending in (signal.SIGTERM, signal.SIGHUP):
+        signal.signal(ending, lambda *_: sys.exit(0))
     print(f"controller on {args.port}; type a level 0-255 to press the brightness key", flush=True)
 
     inputs, received, typed = [master, 0], b"", b""
