@@ -1,0 +1,167 @@
+#if MXOSD
+using ServiceUnderTest = mxOsd.ServiceMxOsd;
+#else
+using ServiceUnderTest = mxOsdServiceNew.Service1;
+#endif
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The controller stand-in (stubs/controller.py) on a pseudo-terminal in a folder of its own.
+    /// </summary>
+    public sealed class Controller : IDisposable
+    {
+        private readonly Process process;
+        public readonly string Port = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "COM3");
+
+        public Controller()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Port));
+            ProcessStartInfo start = new ProcessStartInfo("python3", string.Format("controller.py \"{0}\" --version 0x12 --cvversion 0x21 --brightness 80", Port));
+            start.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            start.UseShellExecute = false;
+            start.RedirectStandardInput = true;
+            start.RedirectStandardOutput = true;
+            process = Process.Start(start);
+            // Its first line says that the port stands.
+            process.StandardOutput.ReadLine();
+        }
+
+        public void PressBrightnessKey(int level)
+        {
+            process.StandardInput.WriteLine(level);
+            process.StandardInput.Flush();
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The service as Program starts it with "-c x PORT"; it stays up for the whole test process.
+    /// </summary>
+    public sealed class ServiceFixture : IDisposable
+    {
+        public readonly Controller Controller = new Controller();
+
+        public ServiceFixture()
+        {
+            new ServiceUnderTest().StartService(new[] { "-c", "x", Controller.Port });
+        }
+
+        public void Dispose()
+        {
+            Controller.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Clients send each command within a second and end with disconnect: a silent client's
+    /// thread would stay parked on the brightness event and take notifications meant for others.
+    /// </summary>
+    public class ServiceTests : IClassFixture<ServiceFixture>
+    {
+        private readonly Controller controller;
+
+        public ServiceTests(ServiceFixture fixture)
+        {
+            controller = fixture.Controller;
+        }
+
+        private static string Ask(TcpClient client, string command)
+        {
+            if (command != null)
+            {
+                byte[] bytes = Encoding.Default.GetBytes(command);
+                client.GetStream().Write(bytes, 0, bytes.Length);
+            }
+            byte[] reply = new byte[256];
+            int count = client.GetStream().Read(reply, 0, reply.Length);
+            return Encoding.Default.GetString(reply, 0, count);
+        }
+
+        private static TcpClient Connect()
+        {
+            TcpClient client = new TcpClient("127.0.0.1", 50000);
+            client.ReceiveTimeout = 15000;
+            return client;
+        }
+
+        [Fact]
+        public void FirmwareVersionsAreReadFromTheController()
+        {
+            using (TcpClient client = Connect())
+            {
+                Assert.Equal("V1.2", Ask(client, "fwversion=?"));
+                Assert.Equal("V2.1", Ask(client, "fwcvversion=?"));
+                Assert.Equal("", Ask(client, "disconnect"));
+            }
+        }
+
+        [Fact]
+        public void BrightnessSetIsReadBack()
+        {
+            using (TcpClient client = Connect())
+            {
+                Assert.Equal("set lcdbrightness = 50", Ask(client, "lcdbrightness=50"));
+                Assert.Equal("50", Ask(client, "lcdbrightness=?"));
+                Assert.Equal("", Ask(client, "disconnect"));
+            }
+        }
+
+        [Fact]
+        public void OsdNotifyReportsABrightnessKeyPress()
+        {
+            using (TcpClient client = Connect())
+            {
+                byte[] bytes = Encoding.Default.GetBytes("osdnotify");
+                client.GetStream().Write(bytes, 0, bytes.Length);
+                Thread.Sleep(200);
+                controller.PressBrightnessKey(77);
+                Assert.Equal("lcdbr=77", Ask(client, null));
+                Assert.Equal("", Ask(client, "disconnect"));
+            }
+        }
+
+        [Fact]
+        public void BadRequestsAreAnsweredAndDisconnectCloses()
+        {
+            using (TcpClient client = Connect())
+            {
+                Assert.Equal("ERROR", Ask(client, "lcdbrightness=256"));
+                Assert.Equal("ERROR", Ask(client, "lcdbrightness=bright"));
+                Assert.Equal("unsupported", Ask(client, "volume=?"));
+                Assert.Equal("", Ask(client, "disconnect"));
+            }
+        }
+
+        [Fact]
+        public void SilentClientGetsTheOsdProcessKilled()
+        {
+            string osd = Path.Combine(Path.GetDirectoryName(controller.Port), "mxPPCOSD");
+            File.Copy("/bin/sleep", osd);
+            using (Process osdProcess = Process.Start(osd, "60"))
+            using (TcpClient client = Connect())
+            {
+                Assert.True(osdProcess.WaitForExit(5000));
+
+                // The thread is parked now and its abandoned read takes the next bytes. A key
+                // press wakes the thread, whose next read then takes the disconnect.
+                client.GetStream().Write(new byte[] { (byte)'x' }, 0, 1);
+                Thread.Sleep(300);
+                controller.PressBrightnessKey(60);
+                Assert.Equal("", Ask(client, "disconnect"));
+            }
+        }
+    }
+}
