@@ -10,7 +10,9 @@ namespace System.IO.Ports
     internal class SerialPort : IDisposable
     {
         private readonly string portName;
-        private FileStream stream;
+        // Reads and writes go through streams of their own: a FileStream's one buffer is not
+        // safe for a read on one thread and a write on another.
+        private FileStream stream, output;
         private readonly Queue<byte> received = new Queue<byte>();
 
         public event SerialDataReceivedEventHandler DataReceived;
@@ -32,7 +34,8 @@ namespace System.IO.Ports
 
         public void Open()
         {
-            stream = new FileStream(portName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            stream = new FileStream(portName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+            output = new FileStream(portName, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
             Thread reader = new Thread(ReadLoop);
             reader.IsBackground = true;
             reader.Start(stream);
@@ -75,8 +78,8 @@ namespace System.IO.Ports
 
         public void Write(byte[] buffer, int offset, int count)
         {
-            stream.Write(buffer, offset, count);
-            stream.Flush();
+            output.Write(buffer, offset, count);
+            output.Flush();
         }
 
         public void Close()
@@ -84,7 +87,10 @@ namespace System.IO.Ports
             FileStream open = stream;
             stream = null;
             if (open != null)
+            {
                 open.Dispose();
+                output.Dispose();
+            }
             lock (received)
                 received.Clear();
         }
