@@ -7,6 +7,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -52,10 +53,19 @@ namespace Tests
     /// </summary>
     public sealed class ServiceFixture : IDisposable
     {
-        public readonly Controller Controller = new Controller();
+        [DllImport("libc")]
+        private static extern int open(string path, int flags, int mode);
+        [DllImport("libc")]
+        private static extern int flock(int fd, int operation);
+
+        public Controller Controller;
 
         public ServiceFixture()
         {
+            // One such process at a time: dotnet test runs both programs' test processes at once,
+            // and the lock is held until this process ends (O_RDWR | O_CREAT, LOCK_EX).
+            flock(open(Path.Combine(Path.GetTempPath(), "mxOsd-service-tests.lock"), 0x42, 0x1B6), 2);
+            Controller = new Controller();
             new ServiceUnderTest().StartService(new[] { "-c", "x", Controller.Port });
         }
 
