@@ -16,7 +16,6 @@ namespace mxOsdServiceNew
         public string FileName { get; set; }
 
         public string LogPath { get; set; }
-        private string logPath;
         private int logSize;
 
         public Logger()
