@@ -58,7 +58,7 @@ namespace Tests
         [DllImport("libc")]
         private static extern int flock(int fd, int operation);
 
-        public Controller Controller;
+        public readonly Controller Controller;
 
         public ServiceFixture()
         {
