@@ -88,16 +88,23 @@ namespace Tests
             controller = fixture.Controller;
         }
 
-        private static string Ask(TcpClient client, string command)
+        private static void Send(TcpClient client, string command)
         {
-            if (command != null)
-            {
-                byte[] bytes = Encoding.Default.GetBytes(command);
-                client.GetStream().Write(bytes, 0, bytes.Length);
-            }
+            byte[] bytes = Encoding.Default.GetBytes(command);
+            client.GetStream().Write(bytes, 0, bytes.Length);
+        }
+
+        private static string Reply(TcpClient client)
+        {
             byte[] reply = new byte[256];
             int count = client.GetStream().Read(reply, 0, reply.Length);
             return Encoding.Default.GetString(reply, 0, count);
+        }
+
+        private static string Ask(TcpClient client, string command)
+        {
+            Send(client, command);
+            return Reply(client);
         }
 
         private static TcpClient Connect()
@@ -134,11 +141,10 @@ namespace Tests
         {
             using (TcpClient client = Connect())
             {
-                byte[] bytes = Encoding.Default.GetBytes("osdnotify");
-                client.GetStream().Write(bytes, 0, bytes.Length);
+                Send(client, "osdnotify");
                 Thread.Sleep(200);
                 controller.PressBrightnessKey(77);
-                Assert.Equal("lcdbr=77", Ask(client, null));
+                Assert.Equal("lcdbr=77", Reply(client));
                 Assert.Equal("", Ask(client, "disconnect"));
             }
         }
@@ -167,7 +173,7 @@ namespace Tests
 
                 // The thread is parked now and its abandoned read takes the next bytes. A key
                 // press wakes the thread, whose next read then takes the disconnect.
-                client.GetStream().Write(new byte[] { (byte)'x' }, 0, 1);
+                Send(client, "x");
                 Thread.Sleep(300);
                 controller.PressBrightnessKey(60);
                 Assert.Equal("", Ask(client, "disconnect"));
