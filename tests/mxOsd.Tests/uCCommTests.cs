@@ -80,6 +80,14 @@ namespace Tests
         }
 
         [Fact]
+        public void AfterCloseCloseAndSendCommandAreIgnored()
+        {
+            uc.Close();
+            uc.Close();
+            uc.sendCommand(uCComm.ucCommand.CMD_GET_UC_VERSION, 0);
+        }
+
+        [Fact]
         public void ReplyWithABadChecksumIsDropped()
         {
             using (ManualResetEvent replied = new ManualResetEvent(false))

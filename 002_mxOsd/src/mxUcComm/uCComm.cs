@@ -110,8 +110,9 @@ namespace mxUcComm
         {
             if (opened)
             {
-                // Clearing the lock makes a concurrent sendCommand throw once opened is still
-                // true. Note that opened itself is never reset.
+                // Later calls to sendCommand and Close are ignored; one already past the check
+                // can still throw once the lock is cleared.
+                opened = false;
                 thisLock = null;
                 if (spFromuC.IsOpen)
                 {
