@@ -76,8 +76,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// Clients send each command within a second and end with disconnect: a silent client's
-    /// thread would stay parked on the brightness event and take notifications meant for others.
+    /// Clients end with disconnect.
     /// </summary>
     public class ServiceTests : IClassFixture<ServiceFixture>
     {
@@ -139,6 +138,9 @@ namespace Tests
         [Fact]
         public void OsdNotifyReportsABrightnessKeyPress()
         {
+            // A client that closes leaves no thread behind to take the notification.
+            Connect().Close();
+            Thread.Sleep(300);
             using (TcpClient client = Connect())
             {
                 Send(client, "osdnotify");
@@ -170,12 +172,7 @@ namespace Tests
             using (TcpClient client = Connect())
             {
                 Assert.True(osdProcess.WaitForExit(5000));
-
-                // The thread is parked now and its abandoned read takes the next bytes. A key
-                // press wakes the thread, whose next read then takes the disconnect.
-                Send(client, "x");
-                Thread.Sleep(300);
-                controller.PressBrightnessKey(60);
+                Assert.Equal("V1.2", Ask(client, "fwversion=?"));
                 Assert.Equal("", Ask(client, "disconnect"));
             }
         }

@@ -124,9 +124,9 @@ namespace mxOsd {
                 {
                     receviceMsg = ReceiveMsg(tcpCon.tcpClient);
 
-                    // An empty string means either no data arrived within one second or the peer
-                    // closed the connection. In both cases any running mxPPCOSD processes are
-                    // killed, and the thread blocks until the next brightness change.
+                    // An empty string means no data arrived within one second. Any running
+                    // mxPPCOSD processes are killed, and the loop reads again. A closed connection
+                    // throws instead and ends the handler.
                     if (receviceMsg == string.Empty)
                     {
                         try
@@ -145,7 +145,6 @@ namespace mxOsd {
                         {
                         }
 
-                        ucOsdEvent.WaitOne();
                         continue;
                     }
 
@@ -342,9 +341,9 @@ namespace mxOsd {
             }
         }
         /// <summary>
-        /// Each read runs on a helper thread that is abandoned after 1000 ms, and an empty string
-        /// is returned. The abandoned thread can still finish later and consume bytes meant for the
-        /// next call.
+        /// Returns an empty string when nothing arrives within 1000 ms. Each read runs on a helper
+        /// thread started only once data or the peer's close is waiting, so no read is left behind.
+        /// A closed connection throws EndOfStreamException.
         /// </summary>
         public string ReceiveMsg(TcpClient tmpTcpClient)
         {
@@ -358,14 +357,17 @@ namespace mxOsd {
             {
                 do
                 {
+                    if (!tmpTcpClient.Client.Poll(1000000, SelectMode.SelectRead))
+                    {
+                        return String.Empty;
+                    }
                     Thread T1 = new Thread((obj) =>
                     {
                         try
                         {
                             numberOfBytesRead = ns.Read(receiveBytes, 0, tmpTcpClient.ReceiveBufferSize);
-                            // Only the last chunk is kept. If DataAvailable keeps the loop going,
-                            // earlier chunks are overwritten, not appended.
-                            receiveMsg = Encoding.Default.GetString(receiveBytes, 0, numberOfBytesRead);
+                            // While DataAvailable keeps the loop going, each chunk is appended.
+                            receiveMsg += Encoding.Default.GetString(receiveBytes, 0, numberOfBytesRead);
                         }
                         catch { }
                     });
@@ -373,6 +375,10 @@ namespace mxOsd {
                     if (!T1.Join(TimeSpan.FromMilliseconds(1000)))
                     {
                         return String.Empty;
+                    }
+                    if (numberOfBytesRead == 0)
+                    {
+                        throw new System.IO.EndOfStreamException();
                     }
                 } while (ns.DataAvailable);
             }

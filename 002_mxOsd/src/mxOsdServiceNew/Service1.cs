@@ -110,9 +110,8 @@ namespace mxOsdServiceNew
                 try
                 {
                     String strReceivedMsg = ReceiveMsg(tmpTcpConnection.tcpClient);
-                    // An empty result means either a one-second read timeout or nothing received;
-                    // either way the display app is killed and the loop parks until the next
-                    // brightness change rather than reading again at once.
+                    // An empty result means nothing arrived within one second: the display app is
+                    // killed and the loop reads again. A closed connection throws and ends the loop.
                     if (strReceivedMsg == string.Empty)
                     {
                         try
@@ -128,7 +127,6 @@ namespace mxOsdServiceNew
                             }
                         }
                         catch { }
-                        ucOsdEvent.WaitOne();
                         continue;
                     }
 
@@ -311,9 +309,9 @@ namespace mxOsdServiceNew
         }
 
         /// <summary>
-        /// Reads until no more data is pending; each read runs on a helper thread joined for one
-        /// second, so a silent client yields an empty string while that thread stays blocked on the
-        /// socket.
+        /// Reads until no more data is pending; each read runs on a helper thread started only once
+        /// data or the peer's close is waiting, so a client silent for one second yields an empty
+        /// string and leaves no read behind. A closed connection throws EndOfStreamException.
         /// </summary>
         public string ReceiveMsg(TcpClient tmpTcpClient)
         {
@@ -325,14 +323,17 @@ namespace mxOsdServiceNew
             {
                 do
                 {
+                    if (!tmpTcpClient.Client.Poll(1000000, SelectMode.SelectRead))
+                    {
+                        return string.Empty;
+                    }
                     Thread t = new Thread((obj) =>
                     {
                         try
                         {
                             numberOfBytesRead = ns.Read(receiveBytes, 0, tmpTcpClient.ReceiveBufferSize);
-                            // Each pass overwrites receiveMsg, so when several reads happen only
-                            // the last chunk is returned.
-                            receiveMsg = Encoding.Default.GetString(receiveBytes, 0, numberOfBytesRead);
+                            // Each pass appends its chunk to receiveMsg.
+                            receiveMsg += Encoding.Default.GetString(receiveBytes, 0, numberOfBytesRead);
                         }
                         catch { }
                     });
@@ -340,6 +341,10 @@ namespace mxOsdServiceNew
                     if (!t.Join(TimeSpan.FromMilliseconds(1000)))
                     {
                         return string.Empty;
+                    }
+                    if (numberOfBytesRead == 0)
+                    {
+                        throw new System.IO.EndOfStreamException();
                     }
                 } while (ns.DataAvailable);
             }
