@@ -30,11 +30,12 @@ namespace mxOsd
 
         public bool Open()
         {
-            // Returns false if already open. The native open's own result is ignored.
+            // Returns false if already open or if the native open fails.
             if (m_Init)
                 return false;
 
-            MxGeneralIoOpen();
+            if (!MxGeneralIoOpen())
+                return false;
             m_Init = true;
 
             return true;

@@ -24,7 +24,7 @@ namespace mxOsdServiceNew
         public bool Open()
         {
             if (m_Init) return false;
-            MxGeneralIoOpen();
+            if (!MxGeneralIoOpen()) return false;
             m_Init = true;
             return true;
         }
