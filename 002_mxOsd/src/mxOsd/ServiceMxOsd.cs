@@ -46,8 +46,8 @@ namespace mxOsd {
         private Thread ucThread;
         private TcpListener tcpListener;
         /// <summary>
-        /// Connections are added by the accept thread and removed by the handler threads, with no
-        /// lock around either.
+        /// Connections are added by the accept thread and removed by the handler threads, each under
+        /// a lock on the list.
         /// </summary>
         private LinkedList<TcpConnection> tcpConnections;
         private bool tcpThreadQuit;
@@ -234,9 +234,8 @@ namespace mxOsd {
                         }
                         else
                         {
-                            // A name other than lcdbrightness leaves commandCheck true. That makes
-                            // it wait up to 10 s for any controller reply and then send
-                            // "unsupported" or "timeout".
+                            // A name other than lcdbrightness sends nothing and answers "unsupported"
+                            // at once.
                             switch (cmdLine[0].ToLower())
                             {
                                 case "lcdbrightness":
@@ -256,6 +255,7 @@ namespace mxOsd {
                                     }
                                     break;
                                 default:
+                                    commandCheck = false;
                                     break;
                             }
 
@@ -289,7 +289,7 @@ namespace mxOsd {
                 }
             }
             // Cleanup runs on both a normal disconnect and an exception.
-            tcpConnections.Remove(tcpCon);
+            lock (tcpConnections) tcpConnections.Remove(tcpCon);
             tcpCon.tcpClient.Close();
             tcpCon.tcpClient = null;
             tcpCon.tcpClientThread = null;
@@ -313,7 +313,7 @@ namespace mxOsd {
                     {
                         Thread t = new Thread(TcpClientHandler);
                         tcpCon.tcpClientThread = t;
-                        tcpConnections.AddLast(tcpCon);
+                        lock (tcpConnections) tcpConnections.AddLast(tcpCon);
                         t.IsBackground = true;
                         t.Start(tcpCon);
                     }

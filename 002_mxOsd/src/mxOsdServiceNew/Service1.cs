@@ -222,11 +222,14 @@ namespace mxOsdServiceNew
                                         bSendCommand = false;
                                     }
                                     break;
+                                default:
+                                    bSendCommand = false;
+                                    break;
                             }
                             if (bSendCommand)
                             {
-                                // Setters wait up to 10 s; an unknown setter name still waits here
-                                // and then answers "unsupported" or "timeout".
+                                // Setters wait up to 10 s; an unknown setter name answers
+                                // "unsupported" without waiting.
                                 if (!ucEvent.WaitOne(10000)) retMsg = "timeout";
                             }
                             SendMsg(retMsg, tmpTcpConnection.tcpClient);
@@ -254,7 +257,7 @@ namespace mxOsdServiceNew
             }
             // Runs after the loop ends for any reason, so the connection is always dropped from
             // the list and closed.
-            tcpConnections.Remove(tmpTcpConnection);
+            lock (tcpConnections) tcpConnections.Remove(tmpTcpConnection);
             tmpTcpConnection.tcpClient.Close();
             tmpTcpConnection.tcpClient = null;
             tmpTcpConnection.tcpClientThread = null;
@@ -278,7 +281,7 @@ namespace mxOsdServiceNew
                         {
                             Thread tmpTcpClienThread = new Thread(new ParameterizedThreadStart(TcpClientHandler));
                             newConnection.tcpClientThread = tmpTcpClienThread;
-                            tcpConnections.AddLast(newConnection);
+                            lock (tcpConnections) tcpConnections.AddLast(newConnection);
                             tmpTcpClienThread.IsBackground = true;
                             tmpTcpClienThread.Start(newConnection);
                         }
