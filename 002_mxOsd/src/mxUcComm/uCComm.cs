@@ -72,6 +72,7 @@ namespace mxUcComm
 
         private byte senddatalen;
         private byte[] senddata;
+        private byte setLcdBrightness;
 
         private SerialPort spFromuC;
         private bool opened;
@@ -158,6 +159,7 @@ namespace mxUcComm
                         senddata[senddatalen++] = 0x02;
                         senddata[senddatalen++] = cmdSetLcdBrightness;
                         senddata[senddatalen++] = (byte)value;
+                        setLcdBrightness = (byte)value;
                         break;
                     default:
                         return;
@@ -254,9 +256,9 @@ namespace mxUcComm
                                     ucCurrCmd = Convert.ToByte(ucCommand.CMD_GET_UCCV_VERSION);
                                     break;
                                 case cmdSetLcdBrightness:
-                                    // Brightness is taken from the last sent frame, not from the
-                                    // reply, so it assumes the reply matches the most recent set.
-                                    lcdBrightness = senddata[3];
+                                    // Brightness is taken from the last set frame sent, not from
+                                    // the reply, so it assumes the reply matches the most recent set.
+                                    lcdBrightness = setLcdBrightness;
                                     ucCurrCmd = Convert.ToByte(ucCommand.CMD_SET_LCD_BRIGHTNESS);
                                     break;
                                 case cmdGetLcdBrightness:
