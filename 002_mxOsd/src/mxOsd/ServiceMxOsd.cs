@@ -297,18 +297,17 @@ namespace mxOsd {
 
         /// <summary>
         /// Accepts clients until tcpThreadQuit is set. AcceptTcpClient blocks, so the flag is only
-        /// checked after the next connection arrives.
+        /// checked after the next connection arrives or OnStop stops the listener.
         /// </summary>
         private void TcpServerSevice()
         {
             while (tcpThreadQuit != true)
             {
                 TcpConnection tcpCon = new TcpConnection();
-                // Any exception here is outside the try block and ends the accept thread.
-                tcpCon.tcpClient = tcpListener.AcceptTcpClient();
 
                 try
                 {
+                    tcpCon.tcpClient = tcpListener.AcceptTcpClient();
                     if (tcpCon.tcpClient.Connected)
                     {
                         Thread t = new Thread(TcpClientHandler);
@@ -473,7 +472,7 @@ namespace mxOsd {
         }
 
         /// <summary>
-        /// Closing the controller does not stop the listener or the client threads.
+        /// Stops the listener and closes the controller; connected clients keep their threads.
         /// </summary>
         protected override void OnStop()
         {
@@ -482,8 +481,11 @@ namespace mxOsd {
             {
                 myProcess.Kill();
             }
+            tcpThreadQuit = true;
             try
             {
+                if (tcpListener != null)
+                    tcpListener.Stop();
                 ucController.Close();
             }
             catch (Exception e)

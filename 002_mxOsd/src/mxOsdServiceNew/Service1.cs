@@ -265,7 +265,7 @@ namespace mxOsdServiceNew
 
         /// <summary>
         /// Accept loop; AcceptTcpClient blocks, so tcpThreadQuit is only checked after a client
-        /// arrives.
+        /// arrives or OnStop stops the listener.
         /// </summary>
         private void TcpServerSevice()
         {
@@ -273,10 +273,10 @@ namespace mxOsdServiceNew
             {
 
                 TcpConnection newConnection = new TcpConnection();
-                newConnection.tcpClient = tcpListener.AcceptTcpClient();
                 {
                     try
                     {
+                        newConnection.tcpClient = tcpListener.AcceptTcpClient();
                         if (newConnection.tcpClient.Connected)
                         {
                             Thread tmpTcpClienThread = new Thread(new ParameterizedThreadStart(TcpClientHandler));
@@ -463,10 +463,13 @@ namespace mxOsdServiceNew
                 myProcess.Kill();
             }
 
+            tcpThreadQuit = true;
             try
             {
-               // Closing the serial link ends controller traffic; client threads remain as
-               // background threads.
+               // Stopping the listener frees the port for the next start; closing the serial link
+               // ends controller traffic; client threads remain as background threads.
+               if (tcpListener != null)
+                   tcpListener.Stop();
                ucController.Close();
             }
             catch (Exception exp)
