@@ -90,8 +90,7 @@ namespace mxOsd {
             // Named system-wide and auto-reset. One Set from a controller reply wakes exactly one
             // waiting client thread.
             ucEvent = new EventWaitHandle(false, EventResetMode.AutoReset, defaultUcEventName);
-            // Auto-reset, so each brightness change releases only one waiter, whether it is in
-            // "osdnotify" or in the empty-receive path.
+            // Auto-reset, so each brightness change releases only one "osdnotify" waiter.
             ucOsdEvent = new EventWaitHandle(false, EventResetMode.AutoReset, defaultUcOsdEventName);
 
             ucThread = new Thread(restartOsdForm);
