@@ -48,15 +48,15 @@ namespace mxOsdServiceNew
             IntPtr pdwPortVal = IntPtr.Zero;
             byte[] blBfValue = new byte[1];
             byte[] blInputValue = new byte[1];
-            MxSetGeneralIoVal(IO_TYPE_IOBASE, unchecked((ushort)(0x72)), unchecked((uint)(0x7E)), unchecked((byte)1));
+            MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72, 0x7E, 1);
             pdwPortVal = Marshal.AllocHGlobal(blBfValue.Length);
-            MxGetGeneralIoVal(IO_TYPE_IOBASE, unchecked((ushort)(0x72 + 1)), pdwPortVal, 1);
+            MxGetGeneralIoVal(IO_TYPE_IOBASE, 0x72 + 1, pdwPortVal, 1);
             Marshal.Copy(pdwPortVal, blBfValue, 0, blBfValue.Length);
             Marshal.FreeHGlobal(pdwPortVal);
-            MxSetGeneralIoVal(IO_TYPE_IOBASE, unchecked((ushort)(0x72)), unchecked((uint)(0x7F)), unchecked((byte)1));
+            MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72, 0x7F, 1);
 
             pdwPortVal = Marshal.AllocHGlobal(blInputValue.Length);
-            MxGetGeneralIoVal(IO_TYPE_IOBASE, unchecked((ushort)(0x72 + 1)), pdwPortVal, 1);
+            MxGetGeneralIoVal(IO_TYPE_IOBASE, 0x72 + 1, pdwPortVal, 1);
             Marshal.Copy(pdwPortVal, blInputValue, 0, blInputValue.Length);
             Marshal.FreeHGlobal(pdwPortVal);
             // A valid pair sums to 0xFF, for example 0x64 + 0x9B; otherwise the stored value is
@@ -75,11 +75,11 @@ namespace mxOsdServiceNew
         public void SetBrightnessValFromCmos(byte blInputValue)
         {
             if (!m_Init) return;
-            MxSetGeneralIoVal(IO_TYPE_IOBASE, unchecked((ushort)(0x72)), unchecked((uint)(0x7E)), unchecked((byte)1));
-            MxSetGeneralIoVal(IO_TYPE_IOBASE, unchecked((ushort)(0x72 + 1)), Convert.ToUInt32(blInputValue), unchecked((byte)1));
-            MxSetGeneralIoVal(IO_TYPE_IOBASE, unchecked((ushort)(0x72)), unchecked((uint)(0x7F)), unchecked((byte)1));
+            MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72, 0x7E, 1);
+            MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72 + 1, Convert.ToUInt32(blInputValue), 1);
+            MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72, 0x7F, 1);
             blInputValue = (byte)~blInputValue;            
-            MxSetGeneralIoVal(IO_TYPE_IOBASE, unchecked((ushort)(0x72 + 1)), Convert.ToUInt32(blInputValue), unchecked((byte)1));
+            MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72 + 1, Convert.ToUInt32(blInputValue), 1);
         }
 
         bool m_Init = false;

@@ -245,7 +245,7 @@ namespace mxUcComm
                         if (dataChecksum == buffer[0])
                         {
                             isSupported = true;
-                            switch ((byte)recvdata[0])
+                            switch (recvdata[0])
                             {
                                 case cmdGetucVer:
                                     ucFirmwareVersion = recvdata[1];
