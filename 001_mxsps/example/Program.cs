@@ -19,7 +19,7 @@ namespace mxspsExample
 
             IntPtr fd = mxsps.mxsps.mxsp_open();
             Console.WriteLine("open: handle {0}", fd);
-            Console.WriteLine("interfaces: 0x{0:X}", mxsps.mxsps.msxp_list_interface());
+            Console.WriteLine("interfaces: 0x{0:X}", mxsps.mxsps.mxsp_list_interface());
             Console.WriteLine("set port {0} to {1}: {2}", port, (mxsps._SERIALIF_MODE_)mode, mxsps.mxsps.mxsp_set_interface(fd, port, mode));
             Console.WriteLine("port {0} reads {1}", port, (mxsps._SERIALIF_MODE_)mxsps.mxsps.mxsp_get_interface(fd, port));
             mxsps.mxsps.mxsp_close(fd);

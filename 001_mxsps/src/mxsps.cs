@@ -30,8 +30,8 @@ namespace mxsps
         public static extern System.IntPtr mxsp_open();
 
         // list interface available in this MXSP port
-        [DllImport("mxsp.dll", EntryPoint = "mxsp_list_interface", CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern Int32 msxp_list_interface();
+        [DllImport("mxsp.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern Int32 mxsp_list_interface();
 
         //close MXSP port 
         [DllImport("mxsp.dll", CharSet = CharSet.Auto, SetLastError = true)]
