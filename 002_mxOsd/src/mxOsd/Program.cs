@@ -112,13 +112,13 @@ namespace mxOsd
         {
             // "-c" runs in the foreground. "-i" and "-u" install or uninstall and then exit. Any
             // other argument runs as a Windows service.
-            bool isConsle = false;
+            bool isConsole = false;
 
             if (args.Length > 0)
             {
                 if ((args[0] == "-c") || (args[0] == "-C"))
                 {
-                    isConsle = true;
+                    isConsole = true;
                 }
                 if ((args[0] == "-i") || (args[0] == "-I"))
                 {
@@ -132,7 +132,7 @@ namespace mxOsd
                 }
             }
 
-            if (isConsle)
+            if (isConsole)
             {
                 ServiceMxOsd myService = new ServiceMxOsd();
                 // The whole argument list is passed on, so "-c x COM5" opens COM5 as the port.

@@ -63,8 +63,8 @@ namespace mxOsd {
         private int portNumber = defaultPortNumber;
         private byte[] ucValue;
         private bool lcdBrChanged;
-        private byte currBrightnesValue;
-        private byte cmosBrightnesValue;
+        private byte currBrightnessValue;
+        private byte cmosBrightnessValue;
         private ProcessStartInfo startInfo;
         private Process myProcess;
         private void restartOsdForm()
@@ -114,19 +114,19 @@ namespace mxOsd {
         private void TcpClientHandler(Object arg)
         {
             TcpConnection tcpCon = (TcpConnection)arg;
-            string receviceMsg;
+            string receiveMsg;
             mxUcComm.uCComm.ucCommand ucCmd = mxUcComm.uCComm.ucCommand.CMD_MAX;
 
             try
             {
                 while (true)
                 {
-                    receviceMsg = ReceiveMsg(tcpCon.tcpClient);
+                    receiveMsg = ReceiveMsg(tcpCon.tcpClient);
 
                     // An empty string means no data arrived within one second. Any running
                     // mxPPCOSD processes are killed, and the loop reads again. A closed connection
                     // throws instead and ends the handler.
-                    if (receviceMsg == string.Empty)
+                    if (receiveMsg == string.Empty)
                     {
                         try
                         {
@@ -149,7 +149,7 @@ namespace mxOsd {
 
                     // "lcdbrightness=?" splits into {"lcdbrightness", "?"}. Any text after a
                     // second '=' is ignored.
-                    string[] cmdLine = receviceMsg.Split('=');
+                    string[] cmdLine = receiveMsg.Split('=');
                     string replyMsg = "unsupported";
 
                     if (cmdLine.Length == 1)
@@ -298,7 +298,7 @@ namespace mxOsd {
         /// Accepts clients until tcpThreadQuit is set. AcceptTcpClient blocks, so the flag is only
         /// checked after the next connection arrives or OnStop stops the listener.
         /// </summary>
-        private void TcpServerSevice()
+        private void TcpServerService()
         {
             while (tcpThreadQuit != true)
             {
@@ -407,7 +407,7 @@ namespace mxOsd {
         {
             // The value is copied before the flag is set and the waiter released. A notified
             // client, however, reads ucController.lcdBrightness again rather than this copy.
-            currBrightnesValue = ucController.lcdBrightness;
+            currBrightnessValue = ucController.lcdBrightness;
             lcdBrChanged = true;
             ucOsdEvent.Set();
         }
@@ -452,7 +452,7 @@ namespace mxOsd {
                 tcpListener = new TcpListener(ipEnd);
                 tcpListener.Start();
                 tcpThreadQuit = false;
-                tcpThread = new Thread(TcpServerSevice);
+                tcpThread = new Thread(TcpServerService);
                 tcpThread.IsBackground = true;
                 tcpThread.Start();
             }
@@ -491,7 +491,7 @@ namespace mxOsd {
             {
                 errorEventLog.WriteEntry(e.ToString());
             }
-            cmosBrightnesValue = currBrightnesValue;
+            cmosBrightnessValue = currBrightnessValue;
         }
     }
 }

@@ -15,12 +15,12 @@ namespace mxOsdServiceNew
            
             // "-c" runs as a console app for debugging; "-i" and "-u" install or uninstall; any
             // other input runs under the service control manager.
-            bool bStringMode = false;
+            bool bConsoleMode = false;
             if (args.Length > 0)
             {
                 if (args[0] == "-c" || args[0] == "-C")
                 {
-                    bStringMode = true;
+                    bConsoleMode = true;
                 }
                 if (args[0] == "-i" || args[0] == "-I")
                 {
@@ -33,13 +33,13 @@ namespace mxOsdServiceNew
                     return;
                 }
             }
-            if (bStringMode)
+            if (bConsoleMode)
             {
-                Service1 windosService = new Service1();
-                windosService.StartService(args);
+                Service1 windowsService = new Service1();
+                windowsService.StartService(args);
 				Console.WriteLine("Press Q to quit");
                 while(Char.ToUpper(Console.ReadKey().KeyChar)!='Q');
-                windosService.StopService();
+                windowsService.StopService();
             }
             else
             {

@@ -57,8 +57,8 @@ namespace mxOsdServiceNew
         public bool lcdBrChanged = false;
         private ProcessStartInfo startInfo;
 
-        byte  currBrightnesValue;
-        byte cmosBrightnesValue;
+        byte  currBrightnessValue;
+        byte cmosBrightnessValue;
 
         private System.ComponentModel.IContainer components = null;
 
@@ -267,7 +267,7 @@ namespace mxOsdServiceNew
         /// Accept loop; AcceptTcpClient blocks, so tcpThreadQuit is only checked after a client
         /// arrives or OnStop stops the listener.
         /// </summary>
-        private void TcpServerSevice()
+        private void TcpServerService()
         {
             while (!tcpThreadQuit)
             {
@@ -279,11 +279,11 @@ namespace mxOsdServiceNew
                         newConnection.tcpClient = tcpListener.AcceptTcpClient();
                         if (newConnection.tcpClient.Connected)
                         {
-                            Thread tmpTcpClienThread = new Thread(new ParameterizedThreadStart(TcpClientHandler));
-                            newConnection.tcpClientThread = tmpTcpClienThread;
+                            Thread tmpTcpClientThread = new Thread(new ParameterizedThreadStart(TcpClientHandler));
+                            newConnection.tcpClientThread = tmpTcpClientThread;
                             lock (tcpConnections) tcpConnections.AddLast(newConnection);
-                            tmpTcpClienThread.IsBackground = true;
-                            tmpTcpClienThread.Start(newConnection);
+                            tmpTcpClientThread.IsBackground = true;
+                            tmpTcpClientThread.Start(newConnection);
                         }
                     }
                     catch (Exception)
@@ -379,7 +379,7 @@ namespace mxOsdServiceNew
         /// </summary>
         private void ucController_LcdBrightnessChanged(object sender, EventArgs e)
         {
-            currBrightnesValue = ucController.lcdBrightness;
+            currBrightnessValue = ucController.lcdBrightness;
             lcdBrChanged = true;
             ucOsdEvent.Set();            
         }
@@ -433,7 +433,7 @@ namespace mxOsdServiceNew
                 tcpListener = new TcpListener(ipLocalEndPoint);
                 tcpListener.Start();
                 tcpThreadQuit = false;
-                tcpThread = new Thread(new ThreadStart(TcpServerSevice));
+                tcpThread = new Thread(new ThreadStart(TcpServerService));
                 tcpThread.IsBackground = true;
                 tcpThread.Start();
             }
@@ -476,7 +476,7 @@ namespace mxOsdServiceNew
             {
                 errorEventLog.WriteEntry(exp.ToString());
             }
-            cmosBrightnesValue = currBrightnesValue;
+            cmosBrightnessValue = currBrightnessValue;
         }
 
         protected override void Dispose(bool disposing)
