@@ -46,24 +46,24 @@ namespace mxOsdServiceNew
         {
             if (!m_Init) return 0;
             IntPtr pdwPortVal = IntPtr.Zero;
-            byte[] blBfValue = new byte[1];
-            byte[] blInputValue = new byte[1];
+            byte[] blValue = new byte[1];
+            byte[] blComplementValue = new byte[1];
             MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72, 0x7E, 1);
-            pdwPortVal = Marshal.AllocHGlobal(blBfValue.Length);
+            pdwPortVal = Marshal.AllocHGlobal(blValue.Length);
             MxGetGeneralIoVal(IO_TYPE_IOBASE, 0x72 + 1, pdwPortVal, 1);
-            Marshal.Copy(pdwPortVal, blBfValue, 0, blBfValue.Length);
+            Marshal.Copy(pdwPortVal, blValue, 0, blValue.Length);
             Marshal.FreeHGlobal(pdwPortVal);
             MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72, 0x7F, 1);
 
-            pdwPortVal = Marshal.AllocHGlobal(blInputValue.Length);
+            pdwPortVal = Marshal.AllocHGlobal(blComplementValue.Length);
             MxGetGeneralIoVal(IO_TYPE_IOBASE, 0x72 + 1, pdwPortVal, 1);
-            Marshal.Copy(pdwPortVal, blInputValue, 0, blInputValue.Length);
+            Marshal.Copy(pdwPortVal, blComplementValue, 0, blComplementValue.Length);
             Marshal.FreeHGlobal(pdwPortVal);
             // A valid pair sums to 0xFF, for example 0x64 + 0x9B; otherwise the stored value is
             // treated as corrupt and replaced with 0x64.
-            if ((blBfValue[0] + blInputValue[0]) == 0xff)
+            if ((blValue[0] + blComplementValue[0]) == 0xff)
             {
-                return blBfValue[0];
+                return blValue[0];
             }
             SetBrightnessValFromCmos(0x64);
             return 0x64;
